@@ -937,9 +937,8 @@ namespace Quest.Toad.LocalDB
                     case ChunkTypes.Insert:
                     case ChunkTypes.Update:
                         // Data changes are rejected because a cross query may span several mapped
-                        // sources. The message text lists insert twice and omits update, but all
-                        // three chunk types are refused here.
-                        throw new DatabaseException(Util.Global.GetString(typeof(LocalDBConnection), "Insert, delete & insert statement not supported on cross query connection"), null, this, context.DbConnection);
+                        // sources; all three chunk types are refused here.
+                        throw new DatabaseException(Util.Global.GetString(typeof(LocalDBConnection), "Insert, update & delete statement not supported on cross query connection"), null, this, context.DbConnection);
                     case ChunkTypes.Comment:
                         // A block comment is held in ExtraProperties so it can be joined onto the
                         // next SELECT. The comment chunk itself becomes a runnable comment.

@@ -10,7 +10,6 @@ using Quest.Toad.QueryBuilder;
 using Quest.Toad.UI;
 using Quest.Toad.Util;
 using Quest.Toad.Db;
-using Quest.Toad.PlugIns;
 using Quest.Toad.CodeInsight;
 using Quest.Toad.Parser;
 using Quest.Toad.LocalDB.Mapping;

@@ -6,7 +6,6 @@ using Quest.Toad.MySQL;
 using Quest.Toad.MySQL.Trl;
 using System.Xml;
 using System.IO;
-using Quest.Toad.LocalDB.Tool;
 using Quest.Toad.LocalDB.Trl;
 using Quest.Toad.Plugin;
 using Quest.Toad.Notification;
@@ -15,6 +14,7 @@ using DevExpress.XtraBars;
 using Quest.Toad.ActionManagement;
 using Quest.Toad.LocalStorage;
 using Quest.Toad.Cache;
+using Quest.Toad.Util;
 
 namespace Quest.Toad.LocalDB
 {

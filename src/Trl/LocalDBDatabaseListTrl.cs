@@ -3,7 +3,6 @@ using System;
 using Quest.Toad.Db;
 using Quest.Toad.MySQL.Trl;
 using Quest.FastData;
-using Quest.Toad.UFx.General;
 using Quest.Toad.Trl;
 
 namespace Quest.Toad.LocalDB.Trl
