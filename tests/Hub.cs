@@ -39,7 +39,7 @@ namespace Tests
                 context = new SpecialExecuteContext(connection, chunk, extra);
                 connection.SpecialExecute(context);
             }
-            return context.Results == null ? null : context.Results.Last();
+            return context.Results == null ? null : context.Results.LastOrDefault();
         }
 
         public static string[] Column(FastTable table, int column) { return table.Select(r => System.Convert.ToString(r[column])).ToArray(); }
