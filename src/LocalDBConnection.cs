@@ -1164,8 +1164,8 @@ namespace Quest.Toad.LocalDB
         }
 
         /// <summary>
-        /// Same pattern as findNames without the MySQL alternative, so the carriage return stays in
-        /// group 6. RemoveHashes relies on that index; inserting a group before it would make
+        /// Same pattern as findNames without the MySQL alternative, so the carriage return is in
+        /// group 5. RemoveHashes relies on that index; inserting a group before it would make
         /// carriage returns resolve as names.
         /// </summary>
         static Regex findColNames = new Regex(@"(?:(?:(_[a-zA-Z0-9]{32})|`(_[a-zA-Z0-9]{32})`)\s*\.\s*(?:([^`'\s\.]+)|`([^`]+)`))|(\r)");
@@ -1192,9 +1192,9 @@ namespace Quest.Toad.LocalDB
                     sb.Append(message, lastPos, m.Index - lastPos);
                 }
                 lastPos = m.Index + m.Length;
-                // Group 6 is the carriage return. Those matches append nothing, so carriage
+                // Group 5 is the carriage return. Those matches append nothing, so carriage
                 // returns are removed, while hashed pairs are resolved.
-                if (m.Groups[6].Length == 0) 
+                if (m.Groups[5].Length == 0) 
                 {
                     String dbName = (m.Groups[1].Success) ? m.Groups[1].Value : m.Groups[2].Value;
                     String tableName = (m.Groups[3].Success) ? m.Groups[3].Value : m.Groups[4].Value;

@@ -37,6 +37,7 @@ namespace Quest.Toad.MySQL
                 UserID = ConnectOptions.User,
                 Password = ConnectOptions.Password ?? "",
                 Database = ConnectOptions.Database ?? "",
+                AllowUserVariables = true,
             };
             return new MySqlConnection(builder.ConnectionString);
         }
