@@ -39,10 +39,13 @@ namespace Tests
         public void IdentityGivesDataFolderAndFacilities()
         {
             ProductIdentity identity = ProductIdentity.Instance;
+            string home = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()));
             string folder = identity.InternalDatabaseDataDirectory;
             Assert.StartsWith(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), folder);
             Assert.Throws<PlatformNotSupportedException>(() => identity.CopyInternalDatabaseDataFiles());
             Assert.True(Directory.Exists(folder));
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
             Assert.Equal("MySQL", identity.GetProductSpecificFacilitys("HUBProvider").Single().Name);
             Assert.Equal("MariaDB Unicode", identity.GetProductSpecificFacilitys("ODBCProvider").Single().Name);
             Assert.Null(identity.GetProductSpecificFacilitys("Other"));
