@@ -137,6 +137,18 @@ namespace Tests
         }
 
         [Fact]
+        public void FirstUseMakesTheLocalStorageSchemaAndMappingTable()
+        {
+            local.Execute("DROP DATABASE IF EXISTS " + database);
+            local.Execute("DELETE FROM hub_information_schema.hub_tables WHERE database_name = ?", database);
+            local.Execute("DELETE FROM hub_information_schema.hub_databases WHERE database_name = ?", database);
+            local.Execute("DROP DATABASE _TOADLS");
+            Hub.Run(Hub.Cross(), "SELECT p.id FROM odbcsrc.src.people p");
+            Assert.Equal("version 1", Hub.Scalar("SELECT TABLE_COMMENT FROM information_schema.TABLES WHERE TABLE_SCHEMA = '_toadls' AND TABLE_NAME = 'objecttable'"));
+            Assert.NotNull(MappedTable("-id"));
+        }
+
+        [Fact]
         public void UpkeepDropsAgedMappingsThenAllOnceTheCacheIsCleared()
         {
             LocalDBConnection mapper = Hub.Cross();

@@ -17,6 +17,7 @@ namespace Tests
             Assert.Null(local.Mappings);
             Assert.Equal("localdb", local.Scheme.Name);
             Assert.Equal(new[] { "2" }, Hub.Column(Hub.Run(local, "SELECT 1 + 1"), 0));
+            Assert.NotNull(Hub.Cross().Mappings);
         }
 
         [Fact]
