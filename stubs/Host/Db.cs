@@ -146,7 +146,7 @@ namespace Quest.Toad.Db
         public string Sql { get; private set; }
         public void SetSql(string sql) { Sql = sql; }
         public Connection Connection { get; set; }
-        public IDbConnection DbConnection { get; set; }
+        public IDbConnection DbConnection { get; private set; }
         public Dictionary<string, string> ExtraProperties { get; private set; }
         public SpecialExecuteProcessing Processing { get; set; }
         public List<FastTable> Results { get; set; }

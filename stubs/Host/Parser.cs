@@ -20,9 +20,8 @@ namespace Quest.QP5
     {
         public static void Init(MinMax limits) { }
 
-        public Shell(Language language) { Language = language; }
+        public Shell(Language language) { }
 
-        public Language Language { get; private set; }
         public string ParameterPrefix { get; set; }
         public string UserBatchRegexp { get; set; }
         public void SetLanguageExtensions(LanguageExtensions extensions) { }
