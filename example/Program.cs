@@ -31,6 +31,20 @@ namespace Example
                 Console.Error.WriteLine(Usage);
                 return 2;
             }
+            try
+            {
+                return Command(args);
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine("error: " + e.Message);
+                return 1;
+            }
+        }
+
+        /// <summary>One command; an error in it is shown by its message, as the host shows an action's error.</summary>
+        private static int Command(string[] args)
+        {
             List<string> rest = args.Skip(1).ToList();
             bool cross = rest.Remove("--cross");
             LocalDBConnection local = Start.OpenLocalStorage();
@@ -39,13 +53,14 @@ namespace Example
             if (cross || rest.Any(a => a.StartsWith("heterodb:")))
                 connection = Start.OpenLocalDB(Start.CrossName, true);
             Global.CurrentConnection = connection;
+            Func<string, ITrl> node = path => connection.Scheme.ImplementTrl(path, connection) ?? throw new ArgumentException("No node has that path.");
             switch (args[0])
             {
-                case "tree": Tree(connection, rest.Count > 0 ? connection.Scheme.ImplementTrl(rest[0], connection) : connection.TypeTrl); break;
+                case "tree": Tree(connection, rest.Count > 0 ? node(rest[0]) : connection.TypeTrl); break;
                 case "run": Run(connection, rest[0]); break;
                 case "explain": Explain(connection, rest[0], rest.Count > 1 ? rest[1] : null); break;
-                case "drop": Run(connection, ((BaseTableTrl)connection.Scheme.ImplementTrl(rest[0], connection)).GetDropSql(null)); break;
-                case "refresh": Refresh(connection, rest.Select(p => connection.Scheme.ImplementTrl(p, connection)).ToArray()); break;
+                case "drop": Run(connection, ((BaseTableTrl)node(rest[0])).GetDropSql(null)); break;
+                case "refresh": Refresh(connection, rest.Select(node).ToArray()); break;
                 case "insight":
                     foreach (IncludeInsight include in connection.Scheme.CodeInsight(connection).Includes)
                         Console.WriteLine(include.Type + " " + include.Name);
@@ -59,8 +74,6 @@ namespace Example
 
         private static void Tree(Connection connection, ITrl node)
         {
-            if (node == null)
-                throw new ArgumentException("No node has that path.");
             Console.WriteLine(node.Name + "\t" + node.Location);
             ITrlExtraColumnsAvailable extra = node as ITrlExtraColumnsAvailable;
             if (extra != null)
@@ -120,6 +133,8 @@ namespace Example
             new UIActionEntry(item, new UIInvocationPoint(selection));
             LocalDBScheme.RefreshObjectIdle(item);
             Console.WriteLine("refresh enabled: " + item.Enabled);
+            if (!item.Enabled)
+                return;
             DateTime start = connection.Fill("SELECT NOW()")[0].First()[0] is DateTime now ? now : DateTime.MinValue;
             LocalDBScheme.RefreshObject(null, selection);
             foreach (ITrl trl in selection.Where(t => t.Parser.DatabaseObject != null && LocalStorageProvider.Provider.CanRefreshObject(t.Parser.Schema, t.Parser.DatabaseObject)))

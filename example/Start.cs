@@ -56,12 +56,14 @@ namespace Example
             }
         }
 
+        /// <summary>A Local Storage or Cross-Query connection, named in the connection hierarchy.</summary>
         public static LocalDBConnection OpenLocalDB(string name, bool heterogeneous)
         {
             LocalDBConnectMediator mediator = Mediator<LocalDBConnectMediator>(name);
             mediator.Heterogeneous = heterogeneous;
             LocalDBConnection connection = new LocalDBConnection(new MySQLProvider(), mediator);
             connection.Connect();
+            ConnectionHierarchy.Instance.Add(new Node(name, connection));
             return connection;
         }
 

@@ -96,6 +96,12 @@ namespace Tests
             cross.SpecialExecute(context);
             Assert.Equal("SELECT * FROM `src`.`people` ORDER BY id", context.Sql);
             Assert.Equal(new[] { "Ann", "Bob" }, Hub.Column(context.Results[0], 1));
+
+            // Every table of a comma-separated list, and the plug-in's own connections by name.
+            context = new SpecialExecuteContext(cross, cross.Parser.Chunks("SELECT p.name FROM mysrc.src.people p, LocalStorage.src.people q, CrossQuery.src.people r WHERE p.id = q.id AND q.id = r.id AND r.id > 1").Single(), new Dictionary<string, string>());
+            cross.SpecialExecute(context);
+            Assert.Equal("SELECT p.name FROM `src`.`people` p, `src`.`people` q, `src`.`people` r WHERE p.id = q.id AND q.id = r.id AND r.id > 1", context.Sql);
+            Assert.Equal(new[] { "Bob" }, Hub.Column(context.Results[0], 0));
         }
 
         [Fact]

@@ -89,7 +89,8 @@ namespace Quest.Toad.Db
                     continue;
                 Connection source = node.Connection;
                 ITrl tableTrl = new BaseTableTrl(source.TypeTrlPath + "TABLE/" + TrlParser.Encode(table.Parts[1]) + "/" + TrlParser.Encode(table.Parts[2]), source);
-                DataTable schema = source.ColumnSchema(TrlScheme.ObjectName(tableTrl));
+                // The table as its source names it, without the prefix that a heterogeneous scheme adds.
+                DataTable schema = source.ColumnSchema(TrlScheme.PlainObjectName(tableTrl, source.Scheme));
                 string alias = Regex.Escape(table.Alias ?? table.Name);
                 List<string> named = Regex.Matches(sql, @"(?<![\w`.])`?" + alias + @"`?\s*\.\s*(`[^`]+`|\w+)").Cast<Match>()
                     .Select(m => m.Groups[1].Value.Trim('`')).Distinct(System.StringComparer.OrdinalIgnoreCase).ToList();

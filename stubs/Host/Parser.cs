@@ -174,11 +174,13 @@ namespace Quest.Toad.QueryBuilder
         internal int Length;
     }
 
-    /// <summary>Finds the table names after FROM and JOIN, with their aliases.</summary>
+    /// <summary>Finds the table names after FROM and JOIN, and each further table of a comma-separated list, with their aliases.</summary>
     public class QueryAnalyzer
     {
         private const string Identifier = @"(?:`[^`]+`|[\w$]+)";
-        private static readonly Regex tables = new Regex(@"\b(?:FROM|JOIN)\s+(" + Identifier + @"(?:\s*\.\s*" + Identifier + @")*)(?:\s+(?:AS\s+)?(" + Identifier + "))?", RegexOptions.IgnoreCase);
+        private const string Table = @"(" + Identifier + @"(?:\s*\.\s*" + Identifier + @")*)(?:\s+(?:AS\s+)?(" + Identifier + "))?";
+        private static readonly Regex tables = new Regex(@"\b(?:FROM|JOIN)\s+" + Table, RegexOptions.IgnoreCase);
+        private static readonly Regex listed = new Regex(@"\G\s*,\s*" + Table, RegexOptions.IgnoreCase);
         private static readonly HashSet<string> keywords = new HashSet<string>(new[] { "WHERE", "JOIN", "ON", "USING", "GROUP", "ORDER", "LIMIT", "LEFT", "RIGHT", "INNER", "OUTER", "CROSS", "NATURAL", "STRAIGHT_JOIN", "UNION", "HAVING", "WINDOW", "FOR", "INTO", "SET" }, System.StringComparer.OrdinalIgnoreCase);
 
         public QueryAnalyzer(Connection connection) { }
@@ -188,11 +190,14 @@ namespace Quest.Toad.QueryBuilder
         public static List<TableName> Find(string sql)
         {
             List<TableName> names = new List<TableName>();
-            foreach (Match m in tables.Matches(sql))
+            foreach (Match first in tables.Matches(sql))
             {
-                string alias = m.Groups[2].Success && !keywords.Contains(m.Groups[2].Value) ? m.Groups[2].Value.Trim('`') : null;
-                string[] parts = Regex.Matches(m.Groups[1].Value, Identifier).Cast<Match>().Select(p => p.Value.Trim('`')).ToArray();
-                names.Add(new TableName { Parts = parts, Alias = alias, Index = m.Groups[1].Index, Length = m.Groups[1].Length });
+                for (Match m = first; m.Success; m = listed.Match(sql, m.Index + m.Length))
+                {
+                    string alias = m.Groups[2].Success && !keywords.Contains(m.Groups[2].Value) ? m.Groups[2].Value.Trim('`') : null;
+                    string[] parts = Regex.Matches(m.Groups[1].Value, Identifier).Cast<Match>().Select(p => p.Value.Trim('`')).ToArray();
+                    names.Add(new TableName { Parts = parts, Alias = alias, Index = m.Groups[1].Index, Length = m.Groups[1].Length });
+                }
             }
             return names;
         }

@@ -153,8 +153,10 @@ namespace Quest.Toad.Trl
             return name.Substring(1, name.Length - 2).Replace(quote + quote, quote);
         }
 
+        public virtual string GetObjectName(ITrl trl, ITrlScheme quotingSchema) { return PlainObjectName(trl, quotingSchema); }
+
         /// <summary>Schema and object, each quoted where the quoting scheme needs it.</summary>
-        public virtual string GetObjectName(ITrl trl, ITrlScheme quotingSchema)
+        internal static string PlainObjectName(ITrl trl, ITrlScheme quotingSchema)
         {
             TrlParser parser = trl.Parser;
             return string.Join(".", new[] { parser.Schema, parser.DatabaseObject }.Where(p => p != null)
