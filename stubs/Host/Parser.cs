@@ -178,10 +178,10 @@ namespace Quest.Toad.QueryBuilder
     public class QueryAnalyzer
     {
         private const string Identifier = @"(?:`[^`]+`|[\w$]+)";
-        private const string Table = @"(" + Identifier + @"(?:\s*\.\s*" + Identifier + @")*)(?:\s+(?:AS\s+)?(" + Identifier + "))?";
+        private const string Keywords = "WHERE|JOIN|ON|USING|GROUP|ORDER|LIMIT|LEFT|RIGHT|INNER|OUTER|CROSS|NATURAL|STRAIGHT_JOIN|UNION|HAVING|WINDOW|FOR|INTO|SET";
+        private const string Table = @"(" + Identifier + @"(?:\s*\.\s*" + Identifier + @")*)(?:\s+(?:AS\s+)?(?!(?:" + Keywords + @")\b)(" + Identifier + "))?";
         private static readonly Regex tables = new Regex(@"\b(?:FROM|JOIN)\s+" + Table, RegexOptions.IgnoreCase);
         private static readonly Regex listed = new Regex(@"\G\s*,\s*" + Table, RegexOptions.IgnoreCase);
-        private static readonly HashSet<string> keywords = new HashSet<string>(new[] { "WHERE", "JOIN", "ON", "USING", "GROUP", "ORDER", "LIMIT", "LEFT", "RIGHT", "INNER", "OUTER", "CROSS", "NATURAL", "STRAIGHT_JOIN", "UNION", "HAVING", "WINDOW", "FOR", "INTO", "SET" }, System.StringComparer.OrdinalIgnoreCase);
 
         public QueryAnalyzer(Connection connection) { }
 
@@ -194,7 +194,7 @@ namespace Quest.Toad.QueryBuilder
             {
                 for (Match m = first; m.Success; m = listed.Match(sql, m.Index + m.Length))
                 {
-                    string alias = m.Groups[2].Success && !keywords.Contains(m.Groups[2].Value) ? m.Groups[2].Value.Trim('`') : null;
+                    string alias = m.Groups[2].Success ? m.Groups[2].Value.Trim('`') : null;
                     string[] parts = Regex.Matches(m.Groups[1].Value, Identifier).Cast<Match>().Select(p => p.Value.Trim('`')).ToArray();
                     names.Add(new TableName { Parts = parts, Alias = alias, Index = m.Groups[1].Index, Length = m.Groups[1].Length });
                 }
