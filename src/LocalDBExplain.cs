@@ -321,13 +321,12 @@ namespace Quest.Toad.LocalDB
                             sTemp = sTemp.Substring(nStartOfSelect);
                             parentQuery = sTemp;
                         }
-                        // A push-down row is added and ends the loop, so no rows after it appear
-                        // in the plan.
+                        // A push-down row is added as it is, and the loop goes on with the next row.
                         if (sOperation == "Push-Down Query")  // if this is a Push-Down Query then we are just showing the query that would go to the remote source.
                         {
                             childElement.SetAttribute("query", parentQuery);
                             AddXmlElement(childElement);
-                            break;
+                            continue;
                         }
 
                         List<TableName> cNames = new List<TableName>();

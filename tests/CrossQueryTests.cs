@@ -163,7 +163,7 @@ namespace Tests
             string aged = MappedTable("-id"), recent = MappedTable("-name");
             local.Execute("UPDATE _TOADLS.MAPPINGTABLE SET lastaccess = NOW() - INTERVAL 11 DAY WHERE objecthash = ?", aged);
 
-            Hub.Cross();
+            Hub.Run(Hub.Cross(), "SELECT p.name FROM odbcsrc.src.people p");
             WaitFor(() => MappedTable("-id") == null && !TableExists(database, aged));
             Assert.Null(Hub.Scalar("SELECT 1 FROM hub_information_schema.hub_tables WHERE table_name = ?", aged));
             Assert.True(TableExists(database, recent));

@@ -43,13 +43,13 @@ namespace Tests
         }
 
         [Fact]
-        public void PushDownStepEndsThePlan()
+        public void EveryPushDownStepOfAMappedJoinIsInThePlan()
         {
             LocalDBConnection cross = Hub.Cross();
-            XmlDocument plan = Plan(cross, Mapped(cross, "SELECT q.name FROM src.people q JOIN odbcsrc.src.people p ON p.id = q.id"));
-            XmlNodeList steps = plan.SelectNodes("//PlanElement");
-            Assert.Equal("Push-Down Query", ((XmlElement)steps[steps.Count - 1]).GetAttribute("operation"));
-            Assert.True(cross.ExplainPlanDataSet.Rows.Count >= steps.Count);
+            XmlDocument plan = Plan(cross, Mapped(cross, "SELECT p.name, q.id FROM odbcsrc.src.people p JOIN odbcsrc.src.people q ON q.id = p.id"));
+            XmlNodeList steps = plan.SelectNodes("//PlanElement[@operation='Push-Down Query']");
+            Assert.Equal(2, steps.Count);
+            Assert.Equal(cross.ExplainPlanDataSet.Rows.Count, plan.SelectNodes("//PlanElement").Count);
         }
 
         [Fact]

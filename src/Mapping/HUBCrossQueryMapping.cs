@@ -60,9 +60,8 @@ namespace Quest.Toad.LocalDB.Mapping
 					// that wait makes the first pass forced, so every mapping is dropped instead
 					// of only the aged ones.
 					force = Monitor.Wait(syncObject, new TimeSpan(0, 0, 10));
-					// Stops if the connection is closed or the mappings were already loaded by
-					// EnsureInitialized, so only one thread ever runs the cleanup loop.
-					if (!Connection.Open || existingObjects != null)
+					// Stops if the connection is closed.
+					if (!Connection.Open)
 						return;
 
 					Initialize();
