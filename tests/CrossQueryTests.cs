@@ -23,12 +23,18 @@ namespace Tests
     {
         private static readonly LocalDBConnection local = Hub.Local;
         private static readonly OdbcToadConnection odbc = (OdbcToadConnection)ConnectionHierarchy.Instance.Find(Start.OdbcSourceName).Connection;
-        private static readonly string database = "_" + Global.EncodedHash(odbc.ConnectOptions.Xml + "-src");
+        private static readonly string database = Database("src");
 
-        /// <summary>The hashed table of a mapping of src.people with these columns, or null.</summary>
-        private static string MappedTable(string columns)
+        /// <summary>The hashed Hub database of this schema of the ODBC source.</summary>
+        private static string Database(string schema)
         {
-            return (string)Hub.Scalar("SELECT objecthash FROM _TOADLS.MAPPINGTABLE WHERE connectionhash = ? AND description = ?", database, "src.people" + columns);
+            return "_" + Global.EncodedHash(odbc.ConnectOptions.Xml + "-" + schema);
+        }
+
+        /// <summary>The hashed table of a mapping of &lt;schema&gt;.people with these columns in that schema's database, or null.</summary>
+        private static string MappedTable(string columns, string schema = "src")
+        {
+            return (string)Hub.Scalar("SELECT objecthash FROM _TOADLS.MAPPINGTABLE WHERE connectionhash = ? AND description = ?", Database(schema), schema + ".people" + columns);
         }
 
         private static bool TableExists(string schema, string table)
@@ -157,20 +163,24 @@ namespace Tests
         [Fact]
         public void UpkeepDropsAgedMappingsThenAllOnceTheCacheIsCleared()
         {
+            // The upkeep loops of other tests' connections run on: a table no other test maps keeps the aged mapping and the drops waited for out of theirs.
+            local.Execute("CREATE DATABASE IF NOT EXISTS upkeep");
+            local.Execute("CREATE TABLE IF NOT EXISTS upkeep.people (id INT PRIMARY KEY, name VARCHAR(40))");
+            string upkeep = Database("upkeep");
             LocalDBConnection mapper = Hub.Cross();
-            Hub.Run(mapper, "SELECT p.id FROM odbcsrc.src.people p");
-            Hub.Run(mapper, "SELECT p.name FROM odbcsrc.src.people p");
-            string aged = MappedTable("-id"), recent = MappedTable("-name");
+            Hub.Run(mapper, "SELECT p.id FROM odbcsrc.upkeep.people p");
+            Hub.Run(mapper, "SELECT p.name FROM odbcsrc.upkeep.people p");
+            string aged = MappedTable("-id", "upkeep"), recent = MappedTable("-name", "upkeep");
             local.Execute("UPDATE _TOADLS.MAPPINGTABLE SET lastaccess = NOW() - INTERVAL 11 DAY WHERE objecthash = ?", aged);
 
-            Hub.Run(Hub.Cross(), "SELECT p.name FROM odbcsrc.src.people p");
-            WaitFor(() => MappedTable("-id") == null && !TableExists(database, aged));
+            Hub.Run(Hub.Cross(), "SELECT p.name FROM odbcsrc.upkeep.people p");
+            WaitFor(() => MappedTable("-id", "upkeep") == null && !TableExists(upkeep, aged));
             Assert.Null(Hub.Scalar("SELECT 1 FROM hub_information_schema.hub_tables WHERE table_name = ?", aged));
-            Assert.True(TableExists(database, recent));
+            Assert.True(TableExists(upkeep, recent));
 
             CacheManager.Instance.ClearCache();
-            WaitFor(() => MappedTable("-name") == null && Hub.Scalar("SELECT 1 FROM information_schema.SCHEMATA WHERE SCHEMA_NAME = ?", database) == null);
-            Assert.Null(Hub.Scalar("SELECT 1 FROM hub_information_schema.hub_databases WHERE database_name = ?", database));
+            WaitFor(() => MappedTable("-name", "upkeep") == null && Hub.Scalar("SELECT 1 FROM information_schema.SCHEMATA WHERE SCHEMA_NAME = ?", upkeep) == null);
+            Assert.Null(Hub.Scalar("SELECT 1 FROM hub_information_schema.hub_databases WHERE database_name = ?", upkeep));
         }
 
         [Fact]
