@@ -763,7 +763,7 @@ namespace Quest.Toad.LocalDB
             StringBuilder sql = new StringBuilder("SELECT func.name FROM mysql.func func WHERE (func.name = '");
             sql.Append(function == null ? null : function.Replace("\\", "\\\\").Replace("'", "''"));
             sql.Append("')");
-            IDbCommand command = conn.CreateCommand(sql.ToString());
+            using (IDbCommand command = conn.CreateCommand(sql.ToString()))
             using (IDataReader reader = command.ExecuteReader())
             {
                 // An empty result or a NULL name means the function is not registered.

@@ -266,7 +266,8 @@ namespace Quest.Toad.LocalDB
                         XmlElement childElement = explainDocument.CreateElement("PlanElement");
 
                         // Without an id column every element gets id "1", and without a parent
-                        // column pid "1", so all rows hang under the first.
+                        // column the first row gets an empty pid and the others pid "1", so all
+                        // rows hang under the first.
                         columnIndex = table.Columns.IndexOf("id");
                         if (columnIndex != -1)
                         {
@@ -286,7 +287,8 @@ namespace Quest.Toad.LocalDB
                         }
                         else
                         {
-                            childElement.SetAttribute("pid", "1");
+                            szId = table.Rows.IndexOf(row) == 0 ? string.Empty : "1";
+                            childElement.SetAttribute("pid", szId);
                         }
 
                         columnIndex = table.Columns.IndexOf("operation");
@@ -336,7 +338,6 @@ namespace Quest.Toad.LocalDB
                             cNames = analyzer.GetUnresolvedTables(chunk);
                             break;
                         }
-                        string str = string.Empty;
                         string sResult;
 
                         // A failed name lookup is ignored, so the element keeps the query text it
@@ -349,9 +350,9 @@ namespace Quest.Toad.LocalDB
                                 if (sResult.Length > 0)
                                 {
                                     // Both spaced and unspaced qualified forms are replaced with
-                                    // str.
-                                    parentQuery = parentQuery.Replace(cn.Qualifier + " . " + cn.Name, str);
-                                    parentQuery = parentQuery.Replace(cn.Qualifier + "." + cn.Name, str);
+                                    // the resolved name.
+                                    parentQuery = parentQuery.Replace(cn.Qualifier + " . " + cn.Name, sResult);
+                                    parentQuery = parentQuery.Replace(cn.Qualifier + "." + cn.Name, sResult);
                                 }
                                 childElement.SetAttribute("query", parentQuery);
                             }

@@ -171,10 +171,15 @@ namespace Tests
             Hub.Run(mapper, "SELECT p.id FROM odbcsrc.upkeep.people p");
             Hub.Run(mapper, "SELECT p.name FROM odbcsrc.upkeep.people p");
             string aged = MappedTable("-id", "upkeep"), recent = MappedTable("-name", "upkeep");
-            local.Execute("UPDATE _TOADLS.MAPPINGTABLE SET lastaccess = NOW() - INTERVAL 11 DAY WHERE objecthash = ?", aged);
+            // Other connections read the mapping table in their first 10 seconds; after those, only user reads both aged, and using the name mapping again makes it recent.
+            Thread.Sleep(10000);
+            local.Execute("UPDATE _TOADLS.MAPPINGTABLE SET lastaccess = NOW() - INTERVAL 11 DAY WHERE objecthash IN (?, ?)", aged, recent);
 
-            Hub.Run(Hub.Cross(), "SELECT p.name FROM odbcsrc.upkeep.people p");
+            LocalDBConnection user = Hub.Cross();
+            Hub.Run(user, "SELECT p.name FROM odbcsrc.upkeep.people p");
             WaitFor(() => MappedTable("-id", "upkeep") == null && !TableExists(upkeep, aged));
+            // ResolveHash waits for the pass that dropped the aged mapping to end.
+            Assert.Equal("upkeep.people", user.Mappings.ResolveHash(upkeep, recent));
             Assert.Null(Hub.Scalar("SELECT 1 FROM hub_information_schema.hub_tables WHERE table_name = ?", aged));
             Assert.True(TableExists(upkeep, recent));
 

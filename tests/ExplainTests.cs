@@ -2,6 +2,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Xml;
+using Example;
+using Quest.Toad.ConnectionManager;
 using Quest.Toad.Db;
 using Quest.Toad.LocalDB;
 using Quest.Toad.Parser;
@@ -40,6 +42,13 @@ namespace Tests
 
             XmlDocument local = Plan(Hub.Local, "SELECT a.name FROM src.people a JOIN src.people b ON b.id = a.id");
             Assert.Equal(2, local.SelectNodes("/ExplainPlan/PlanElement[@id='1']/PlanElements/PlanElement[@pid='1']").Count);
+
+            // MariaDB's own plan has no parent column: its second row hangs under its first.
+            LocalDBExplain mysql = new LocalDBExplain();
+            mysql.Explain(ConnectionHierarchy.Instance.Find(Start.MySqlSourceName).Connection, "SELECT a.name FROM src.people a JOIN src.people b ON b.id = a.id", null, null);
+            XmlDocument plain = new XmlDocument();
+            plain.LoadXml(mysql.DataSetAsExplainXML);
+            Assert.Single(plain.SelectNodes("/ExplainPlan/PlanElement[@pid='']/PlanElements/PlanElement[@pid='1']").Cast<XmlNode>());
         }
 
         [Fact]

@@ -68,6 +68,8 @@ namespace Tests
             Example.Start.LoadPlugIn();
             Page("", out folder);
             Assert.Equal(ProductIdentity.Instance.InternalDatabaseDataDirectory, folder.Text);
+            Page(null, out folder).SaveConfig();
+            Assert.Equal(ProductIdentity.Instance.InternalDatabaseDataDirectory, Global.Settings.NewDataHubDataFolder);
 
             LocalDBConfigControl page = Page("/data/Hub", out folder);
             Assert.Equal("/data/Hub", folder.Text);

@@ -234,11 +234,11 @@ namespace Quest.Toad.LocalDB.Mapping
 						((OdbcToadConnection)source).CreateCopy();
 					}
 					// An existing mapping only has its last access updated; this resets its
-					// ten-day age in the mapping table, while the in-memory time stays as it was
-					// loaded or created.
+					// ten-day age in the mapping table and in memory.
 					if (existingObjects.TryGetValue(databaseName, out tables) && tables.ContainsKey(tableName)) {
 						DebugLogging.Debug("CROSSQUERYMAPPING", "update database: {0} : {1}.{2}", updateAccessSql.String(Connection), databaseName, tableName);
 						Connection.Execute(ConnectionType.Original, updateAccessSql, databaseName, tableName);
+						tables[tableName] = DateTime.Now;
 					} else {
 						// #TFC-4270: If the database is not in the existing objects tree,
 						// create a new tabs list

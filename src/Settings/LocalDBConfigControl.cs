@@ -67,7 +67,7 @@ namespace Quest.Toad.LocalDB.Settings
             {
                 // The comparison ignores case, so a path that differs only in letter case is not
                 // treated as a change and shows no prompt.
-                if (!Global.Settings.DataHubDataFolder.Equals(this.buttonEditLocalDBFolder.Text,
+                if (!string.Equals(Global.Settings.DataHubDataFolder, this.buttonEditLocalDBFolder.Text,
                                                            System.StringComparison.
                                                                InvariantCultureIgnoreCase))
                 {

@@ -93,7 +93,7 @@ namespace Quest.Toad.LocalDB.Trl
             string schema = this.Parser.DatabaseObject;
 
             return
-            string.Format("DELETE FROM _TOADLS.OBJECTTABLE WHERE id = '{0}';\nDROP TABLE IF EXISTS _ToadLS.{1};"
+            string.Format("DELETE FROM _TOADLS.OBJECTTABLE WHERE id = '{0}';\nDROP TABLE IF EXISTS _TOADLS.{1};"
                 , schema.Replace("'", "''")
                 , Connection.Scheme.Quote(Connection, this.Parser.DatabaseObject, true)
                 );
