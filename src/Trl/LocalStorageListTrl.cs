@@ -105,14 +105,14 @@ namespace Quest.Toad.LocalDB.Trl
         /// </summary>
         protected override ITrl CreateTrl(Quest.FastData.FastRow row)
         {
-            TrlParser parser = new TrlParser((ITrl)this);
+            TrlParser parser = new TrlParser(this);
             parser.Schema = "_ToadLS";
             parser.DatabaseObject = row[0].ToString();
             string description = row[1].ToString();
             // The description goes into Extra with a leading space; LocalDBScheme only maps a
             // LOCAL path with exactly one Extra entry to LocalStorageTrl.
             parser.Extra = new string[]{string.Format(" {0}", description)};
-            LocalStorageTrl trl = new LocalStorageTrl(111, parser.Trl, description, Connection);
+            LocalStorageTrl trl = new LocalStorageTrl(ImageIndex, parser.Trl, description, Connection);
 
             return trl;
         }
