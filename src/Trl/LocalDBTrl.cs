@@ -76,12 +76,12 @@ namespace Quest.Toad.LocalDB.Trl
         {
             get
             {
-                string parent = base.Name;
-                if (parent.StartsWith(" "))
+                string baseName = base.Name;
+                if (baseName.StartsWith(" "))
                 {
-                    return parent.Substring(1);
+                    return baseName.Substring(1);
                 }
-                return parent;
+                return baseName;
             }
         }
         /// <summary>
@@ -90,11 +90,11 @@ namespace Quest.Toad.LocalDB.Trl
         /// </summary>
         public override string GetDropSql(object options)
         {
-            string schema = this.Parser.DatabaseObject;
+            string objectName = this.Parser.DatabaseObject;
 
             return
             string.Format("DELETE FROM _TOADLS.OBJECTTABLE WHERE id = '{0}';\nDROP TABLE IF EXISTS _TOADLS.{1};"
-                , schema.Replace("'", "''")
+                , objectName.Replace("'", "''")
                 , Connection.Scheme.Quote(Connection, this.Parser.DatabaseObject, true)
                 );
 
