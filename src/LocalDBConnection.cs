@@ -816,7 +816,7 @@ namespace Quest.Toad.LocalDB
                     {
                         if (!CheckFuzzyLFunctions(this, key))
                         {
-                            this.Execute(functionList[key].ToString());
+                            this.Execute(functionList[key]);
                         }
                     }
                 }
@@ -1134,7 +1134,7 @@ namespace Quest.Toad.LocalDB
                     // message does not name the underlying engine.
                     if (m.Groups[5].Length > 0)
                     {
-                        sb.Append(((LocalDBConnection)this).ExceptionConnectionTypeName());
+                        sb.Append(this.ExceptionConnectionTypeName());
                     }
                     else if (m.Groups[6].Length == 0)
                     {
