@@ -118,7 +118,7 @@ namespace Quest.Toad.LocalDB
                 // The marker is removed before the statement runs, and the flag is kept so later
                 // rows can be labelled as optimization candidates.
                 xqueryNeedsRewrite = text.StartsWith("/*NEEDS REWRITE*/");
-                if (xqueryNeedsRewrite == true)
+                if (xqueryNeedsRewrite)
                 {
                     text = text.Replace("/*NEEDS REWRITE*/", string.Empty);
                 }
@@ -141,8 +141,7 @@ namespace Quest.Toad.LocalDB
             }
             catch (Exception ex)
             {
-                string sMsg = ex.Message;
-                FormatError(sMsg);
+                FormatError(ex.Message);
             }
         }
 
@@ -237,7 +236,7 @@ namespace Quest.Toad.LocalDB
 
                 // On heterogeneous connections, hash mapping and table analysis use the local
                 // storage provider's connection instead of the source one.
-                if (connection.Capabilities.Heterogeneous == true)
+                if (connection.Capabilities.Heterogeneous)
                 {
                     tempConn = LocalStorage.LocalStorage.Provider.Connection as Quest.Toad.Db.Connection;
                 }
@@ -299,7 +298,7 @@ namespace Quest.Toad.LocalDB
                         }
                         // szId holds the parent value here, so an empty parent together with the
                         // rewrite marker labels the row as an optimization candidate.
-                        if (szId == string.Empty && xqueryNeedsRewrite == true)
+                        if (szId == string.Empty && xqueryNeedsRewrite)
                         {
                             sOperation = "Optimization Candidate";
                         }
@@ -369,8 +368,7 @@ namespace Quest.Toad.LocalDB
             }
             catch (Exception ex)
             {
-                string s = ex.Message;
-                FormatError(s);
+                FormatError(ex.Message);
             }
 
             return PlanAsXml;
