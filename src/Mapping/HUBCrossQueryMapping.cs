@@ -435,7 +435,7 @@ namespace Quest.Toad.LocalDB.Mapping
 				, new XAttribute(xsi + "schemaLocation", @"http://wiki.datasource-hub.example/index.php/Xmlns/datasource datasource.xsd")
 				, new XElement(dsNamespace + "provider"
 					, new XAttribute("type", "ODBC")
-					, new XElement(dsNamespace + "connection", (new XCData(ODBCConnectionString)))
+					, new XElement(dsNamespace + "connection", new XCData(ODBCConnectionString))
 					));
 			return hubConfig;
 		}
@@ -548,8 +548,7 @@ namespace Quest.Toad.LocalDB.Mapping
 					}
 					using (System.Data.IDataReader reader = Connection.Query(connection, @"select remote_data_object from hub_information_schema.hub_tables " + " where database_name = ? and table_name = ?", database, obj)) {
 						if (reader.Read()) {
-							string remoteObject = reader.GetString(0);
-							return remoteObject;
+							return reader.GetString(0);
 						}
 					}
 				} finally {
