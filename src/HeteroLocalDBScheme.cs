@@ -33,7 +33,7 @@ namespace Quest.Toad.LocalDB
             // The object's own scheme builds the rest of the name; when it is this scheme's type
             // the base implementation is used.
             ITrlScheme myscheme = TrlScheme.SchemeHandler(TrlParser.GetScheme(trl));
-            if (myscheme.GetType() == base.GetType()) // is the same as this one
+            if (myscheme.GetType() == GetType()) // is the same as this one
             {
                 retVal.Append(base.GetObjectName(trl, quotingSchema));
             }
