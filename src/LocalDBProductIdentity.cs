@@ -42,7 +42,6 @@ namespace Quest.Toad.LocalDB
                 {
                     DirectoryInfo dirInfo = Directory.CreateDirectory(ldDataDir);
                     DirectorySecurity security = dirInfo.GetAccessControl();
-                    allId = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
                     // Gives built-in users Modify on the root folder itself; this rule sets no
                     // inheritance flags.
                     FileSystemAccessRule rule = new FileSystemAccessRule(
